@@ -1,0 +1,180 @@
+using SourceRecorder.Core;
+using WinFormsApplication = System.Windows.Forms.Application;
+
+namespace ScreenSnipNext;
+
+internal enum StartupRequest
+{
+    None,
+    Capture,
+    FullScreenCapture
+}
+
+/// <summary>
+/// Entry point. Parses command-line switches; only the first process to take the named mutex shows
+/// the tray UI, later launches forward or report and exit.
+/// </summary>
+internal static class Program
+{
+    private static StartupRequest _startupRequest;
+
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        // The long-capture child process skips the single-instance check entirely, because it is
+        // launched while the tray instance already holds the mutex.
+        if (args.Any(arg => string.Equals(arg, "--long-capture", StringComparison.OrdinalIgnoreCase)))
+        {
+            AppLog.Write("long capture exe process started");
+            // The task is not awaited, so Main returns at the first await; nothing here keeps the
+            // process alive until the capture completes.
+            _ = RunLongCaptureAsync();
+            return;
+        }
+
+        using var singleInstance = new Mutex(false, "ScreenSnipNext.SingleInstance");
+        bool current;
+        try
+        {
+            // A zero timeout makes this a non-blocking probe: true means this process now owns the
+            // mutex and becomes the tray instance.
+            current = singleInstance.WaitOne(0);
+        }
+        catch (AbandonedMutexException)
+        {
+            // A mutex left by a crashed owner still passes ownership to this caller, so treat it
+            // as acquired rather than as another running copy.
+            current = true;
+        }
+
+        if (!current)
+        {
+            if (args.Any(arg => string.Equals(arg, "/capture", StringComparison.OrdinalIgnoreCase)))
+            {
+                // Waits up to about five seconds (10 attempts, 500 ms apart) for the running
+                // instance to accept the request.
+                FocusExistingInstanceForCapture();
+                MessageBox.Show(
+                    "Screen Snip Next 已在运行。主界面已打开，请使用主界面中的截图入口。",
+                    "Screen Snip Next",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Information);
+                return;
+            }
+
+            if (args.Any(arg => string.Equals(arg, "/long-capture-stop", StringComparison.OrdinalIgnoreCase)))
+            {
+                AppLog.Write("orphan long capture stop request");
+                LongCaptureController.RequestStop();
+                return;
+            }
+
+            if (args.Any(arg => string.Equals(arg, "/long-capture-cancel", StringComparison.OrdinalIgnoreCase)))
+            {
+                AppLog.Write("orphan long capture cancel request");
+                LongCaptureController.RequestCancel();
+                return;
+            }
+
+            // A second instance only stops the recording session here; cancel is handled the same
+            // way as stop.
+            if (args.Any(arg => string.Equals(arg, "/record-stop", StringComparison.OrdinalIgnoreCase))
+                || args.Any(arg => string.Equals(arg, "/record-cancel", StringComparison.OrdinalIgnoreCase)))
+            {
+                ScreenRecorderService.StopExistingRecordingSession();
+                return;
+            }
+
+            MessageBox.Show(
+                "Screen Snip Next 已在运行，系统托盘中可以找到它。",
+                "Screen Snip Next",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Information);
+            return;
+        }
+
+        if (args.Any(arg => string.Equals(arg, "/record-stop", StringComparison.OrdinalIgnoreCase)))
+        {
+            ScreenRecorderService.StopExistingRecordingSession();
+            return;
+        }
+
+        if (args.Any(arg => string.Equals(arg, "/record-cancel", StringComparison.OrdinalIgnoreCase)))
+        {
+            ScreenRecorderService.CancelExistingRecordingSession();
+            return;
+        }
+
+        // When both switches are present, "/capture-full" takes precedence over "/capture".
+        _startupRequest = args.Any(arg => string.Equals(arg, "/capture-full", StringComparison.OrdinalIgnoreCase))
+            ? StartupRequest.FullScreenCapture
+            : args.Any(arg => string.Equals(arg, "/capture", StringComparison.OrdinalIgnoreCase))
+                ? StartupRequest.Capture
+                : StartupRequest.None;
+
+        ApplicationConfiguration.Initialize();
+        WinFormsApplication.Run(new TrayApplicationContext(_startupRequest));
+    }
+
+    private static async Task RunLongCaptureAsync()
+    {
+        var editorArguments = new List<string> { "--long-capture" };
+        try
+        {
+            AppLog.Write("long capture method begin");
+            AppLog.Write("long capture x64 segment");
+            var captured = await LongCaptureStitchingService.CaptureAsync(Screen.FromPoint(Cursor.Position).Bounds);
+            AppLog.Write($"long capture result {(captured is { } value ? $"frames={value.FrameCount} size={value.Image.Width}x{value.Image.Height}" : "empty")}");
+            // Nothing worth editing: a null result or a single frame ends the capture without
+            // opening the editor.
+            if (captured is null || captured.FrameCount <= 1)
+            {
+                LongCaptureController.MarkFinished();
+                return;
+            }
+
+            AppLog.Write("long capture edit segment begin");
+            var image = captured.Image;
+            var localPath = Path.Combine(Path.GetTempPath(), $"ScreenSnipNext-capture-{Guid.NewGuid():N}.png");
+            image.Save(localPath, System.Drawing.Imaging.ImageFormat.Png);
+            AppLog.Write($"long capture local png saved size={image.Width}x{image.Height}");
+            // Finished is marked once the PNG is saved and before the editor launches, so an
+            // editor launch failure still leaves the capture marked finished.
+            LongCaptureController.MarkFinished();
+            editorArguments.Add($"\"{localPath}\"");
+            if (!SnippingEditorForm.LaunchFromArguments(editorArguments.ToArray()))
+            {
+                throw new InvalidOperationException("Long capture editor failed to start.");
+            }
+
+            AppLog.Write("long capture editor process launched");
+        }
+        catch (Exception ex)
+        {
+            AppLog.Write($"long capture failed {ex}");
+            MessageBox.Show(
+                LongCaptureStitchingService.FormatFailureMessage(ex),
+                "长截屏",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Warning);
+            // Every failure path also marks the capture finished, so no stop or cancel state is
+            // left pending.
+            LongCaptureController.MarkFinished();
+        }
+    }
+
+    private static void FocusExistingInstanceForCapture()
+    {
+        // Returns as soon as the running instance accepts; after ten refusals it gives up
+        // silently.
+        for (var attempt = 0; attempt < 10; attempt++)
+        {
+            if (HotkeyActionDispatcher.RequestCapture())
+            {
+                return;
+            }
+
+            Thread.Sleep(500);
+        }
+    }
+}
