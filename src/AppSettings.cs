@@ -1,6 +1,5 @@
 using System.Text.Json;
 using SourceRecorder.Core;
-using ScreenRecorderSettings = SourceRecorder.Core.Settings;
 
 namespace ScreenSnipNext;
 

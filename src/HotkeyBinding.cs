@@ -95,7 +95,7 @@ internal readonly record struct HotkeyBinding(Keys Key, uint Modifiers)
             return false;
         }
 
-        var parts = text.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = text.Split('+').Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
         // At least one modifier plus a key is required, so "Q" alone is rejected.
         if (parts.Length < 2)
         {

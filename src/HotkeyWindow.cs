@@ -13,7 +13,9 @@ internal sealed class HotkeyWindow : NativeWindow
         CreateParams parameters = new()
         {
             Caption = "ScreenSnipNext.Hotkey",
-            Parent = new IntPtr(NativeMethods.HWND_MESSAGE),
+            // Mono's X11 driver cannot parent a window to HWND_MESSAGE, so there it gets a hidden
+            // top-level window instead.
+            Parent = Type.GetType("Mono.Runtime") is null ? new IntPtr(NativeMethods.HWND_MESSAGE) : IntPtr.Zero,
             Style = 0
         };
         CreateHandle(parameters);

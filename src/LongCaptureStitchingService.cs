@@ -1,15 +1,8 @@
 using System.Collections.Concurrent;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices.WindowsRuntime;
-using Windows.Globalization;
-using Windows.Graphics.Capture;
-using Windows.Graphics.DirectX;
 using Windows.Graphics.Imaging;
-using Windows.Media.Ocr;
 using Windows.Storage.Streams;
-using WinRT;
-using WinRT.Interop;
-using ScreenRecorderSettings = SourceRecorder.Core.Settings;
 
 namespace ScreenSnipNext;
 

@@ -21,14 +21,23 @@ internal static class Program
     [STAThread]
     private static void Main(string[] args)
     {
+        if (UpdateInstaller.TryRun(args))
+        {
+            return;
+        }
+
         // The long-capture child process skips the single-instance check entirely, because it is
         // launched while the tray instance already holds the mutex.
         if (args.Any(arg => string.Equals(arg, "--long-capture", StringComparison.OrdinalIgnoreCase)))
         {
             AppLog.Write("long capture exe process started");
-            // The task is not awaited, so Main returns at the first await; nothing here keeps the
-            // process alive until the capture completes.
-            _ = RunLongCaptureAsync();
+            // A message loop keeps the process alive, and its windows working, until the capture
+            // and the editor on its result are done.
+            ApplicationConfiguration.Initialize();
+            var longCaptureContext = new ApplicationContext();
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            RunLongCaptureAsync().ContinueWith(_ => longCaptureContext.ExitThread(), TaskScheduler.FromCurrentSynchronizationContext());
+            WinFormsApplication.Run(longCaptureContext);
             return;
         }
 
@@ -76,12 +85,16 @@ internal static class Program
                 return;
             }
 
-            // A second instance only stops the recording session here; cancel is handled the same
-            // way as stop.
-            if (args.Any(arg => string.Equals(arg, "/record-stop", StringComparison.OrdinalIgnoreCase))
-                || args.Any(arg => string.Equals(arg, "/record-cancel", StringComparison.OrdinalIgnoreCase)))
+            // A second instance hands stop or cancel to the recording session of the running one.
+            if (args.Any(arg => string.Equals(arg, "/record-stop", StringComparison.OrdinalIgnoreCase)))
             {
                 ScreenRecorderService.StopExistingRecordingSession();
+                return;
+            }
+
+            if (args.Any(arg => string.Equals(arg, "/record-cancel", StringComparison.OrdinalIgnoreCase)))
+            {
+                ScreenRecorderService.CancelExistingRecordingSession();
                 return;
             }
 
@@ -176,5 +189,17 @@ internal static class Program
 
             Thread.Sleep(500);
         }
+    }
+}
+
+internal static class ApplicationConfiguration
+{
+    /// <summary>
+    /// The net48 form of the generated start-up configuration.
+    /// </summary>
+    internal static void Initialize()
+    {
+        WinFormsApplication.EnableVisualStyles();
+        WinFormsApplication.SetCompatibleTextRenderingDefault(false);
     }
 }

@@ -214,7 +214,7 @@ internal sealed class RecordingService : IDisposable
         RecordingSourceBase source;
         // A nonzero handle selects window capture; otherwise the display whose device name matches
         // (case-insensitive) is used, falling back to the first display.
-        if (request.WindowHandle != nint.Zero)
+        if (request.WindowHandle != IntPtr.Zero)
         {
             if (!NativeMethods.IsWindowVisible(request.WindowHandle))
             {
@@ -346,3 +346,18 @@ internal sealed class RecordingService : IDisposable
         return outputPath;
     }
 }
+
+/// <summary>
+/// A zero WindowHandle records the display named by DisplayDeviceName.
+/// </summary>
+internal sealed record RecordingRequest(
+    IntPtr WindowHandle,
+    string? DisplayDeviceName,
+    bool RecordMousePointer,
+    bool RecordSystemAudio,
+    bool RecordMicrophone,
+    string OutputDirectory);
+
+internal sealed record RecordingCompletedEventArgs(string FilePath);
+
+internal sealed record RecordingFailedEventArgs(string Error, string? FilePath);

@@ -186,7 +186,6 @@ internal sealed class SettingsForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "选择录屏保存目录",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = true,
             SelectedPath = Directory.Exists(_recordingDirectory.Text)
                 ? _recordingDirectory.Text

@@ -39,8 +39,9 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private IntPtr _recordingWindowHandle;
     private string? _lastRecordingPath;
 
-    internal TrayApplicationContext(bool captureOnStart, bool settingsOnStart)
+    internal TrayApplicationContext(StartupRequest startupRequest, bool settingsOnStart = false)
     {
+        var captureOnStart = startupRequest != StartupRequest.None;
         _settings = SettingsStore.Load();
         _uiDispatcher.CreateControl();
         // Recording service events may arrive on a worker thread, so both handlers are posted
@@ -124,7 +125,11 @@ internal sealed class TrayApplicationContext : ApplicationContext
             {
                 _startupCaptureTimer.Stop();
                 _startupCaptureTimer.Dispose();
-                if (captureOnStart)
+                if (startupRequest == StartupRequest.FullScreenCapture)
+                {
+                    CaptureFullScreen();
+                }
+                else if (captureOnStart)
                 {
                     StartCapture();
                 }

@@ -27,7 +27,7 @@ internal static class UpdateService
     {
         using var response = await Client.GetAsync(manifestUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         response.EnsureSuccessStatusCode();
-        await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var document = await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken);
         var root = document.RootElement;
         if (!root.TryGetProperty("version", out var versionElement) ||
@@ -84,8 +84,8 @@ internal static class UpdateService
         // Falls back to the manifest size when the server sends no Content-Length; progress is
         // reported as a 0..1 fraction only while total is positive.
         var total = response.Content.Headers.ContentLength ?? update.Package.Size;
-        await using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
-        await using var output = new FileStream(updatePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, useAsync: true);
+        using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var output = new FileStream(updatePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, useAsync: true);
         var buffer = new byte[81920];
         long read = 0;
         int bytes;
@@ -114,7 +114,7 @@ internal static class UpdateService
         }
 
         string hash;
-        await using (var file = File.OpenRead(updatePath))
+        using (var file = File.OpenRead(updatePath))
         {
             hash = Convert.ToHexString(await SHA256.HashDataAsync(file, cancellationToken));
         }
@@ -303,3 +303,7 @@ internal static class UpdateInstaller
         Process.Start(startInfo);
     }
 }
+
+internal sealed record UpdatePackageInfo(Uri Url, string Sha256, long Size);
+
+internal sealed record UpdateInfo(Version Version, string PublishedAt, IReadOnlyList<string> Notes, UpdatePackageInfo Package);

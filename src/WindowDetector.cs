@@ -21,7 +21,7 @@ internal static class WindowDetector
         var currentProcessId = (uint)Environment.ProcessId;
         // Walks top-level windows in z-order from the top, so the first match is the topmost
         // window under the point.
-        for (var window = NativeMethods.GetTopWindow(nint.Zero); window != nint.Zero; window = NativeMethods.GetWindow(window, NativeMethods.GwHWndNext))
+        for (var window = NativeMethods.GetTopWindow(IntPtr.Zero); window != IntPtr.Zero; window = NativeMethods.GetWindow(window, NativeMethods.GwHWndNext))
         {
             if (!NativeMethods.IsWindowVisible(window) || NativeMethods.IsIconic(window))
             {
