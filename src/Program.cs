@@ -56,6 +56,20 @@ internal static class Program
             current = true;
         }
 
+        // Mono keeps named mutexes inside one process, so a lock on a file in the program's folder
+        // tells a second launch apart there as well.
+        var instanceLockPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ScreenSnipNext", "instance.lock");
+        Directory.CreateDirectory(Path.GetDirectoryName(instanceLockPath)!);
+        using var instanceLock = new FileStream(instanceLockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        try
+        {
+            instanceLock.Lock(0, 1);
+        }
+        catch (IOException)
+        {
+            current = false;
+        }
+
         if (!current)
         {
             if (args.Any(arg => string.Equals(arg, "/capture", StringComparison.OrdinalIgnoreCase)))
