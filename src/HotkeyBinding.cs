@@ -128,7 +128,7 @@ internal readonly record struct HotkeyBinding(Keys Key, uint Modifiers)
 
         // The last part must name a non-modifier key, so "Ctrl+Shift" fails. Repeated modifiers,
         // as in "Alt+Alt+Q", are harmless.
-        if (modifiers == 0 || !Enum.TryParse(parts[^1], true, out Keys key) || key is Keys.None or Keys.ShiftKey or Keys.ControlKey or Keys.Menu or Keys.LWin or Keys.RWin)
+        if (modifiers == 0 || !Enum.TryParse(parts[^1], true, out Keys key) || key is Keys.None or Keys.ShiftKey or Keys.ControlKey or Keys.Menu or Keys.LWin or Keys.RWin or Keys.Shift or Keys.Control or Keys.Alt)
         {
             return false;
         }
