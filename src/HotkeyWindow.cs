@@ -69,9 +69,15 @@ internal sealed class HotkeyWindow : NativeWindow
             _currentBinding = null;
         }
 
-        if (Handle != IntPtr.Zero)
+        // Mono's X11 driver takes every destroyed window for a control's and throws on a plain
+        // NativeWindow, so there the handle is only released; it goes with the process.
+        if (Handle != IntPtr.Zero && Type.GetType("Mono.Runtime") is null)
         {
             DestroyHandle();
+        }
+        else if (Handle != IntPtr.Zero)
+        {
+            ReleaseHandle();
         }
     }
 }
