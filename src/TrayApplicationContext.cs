@@ -106,6 +106,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             ContextMenuStrip = menu,
         };
         _trayIcon.DoubleClick += (_, _) => StartCapture();
+        HotkeyActionDispatcher.Listen(StartCapture);
 
         _captureHotkeyWindow = new HotkeyWindow(StartCapture);
         _fullScreenCaptureHotkeyWindow = new HotkeyWindow(CaptureFullScreen);
