@@ -21,6 +21,8 @@ public sealed class OverlayTests
         return screen;
     }
 
+    private static readonly Action<Bitmap> Never = _ => throw new InvalidOperationException();
+
     private static ScreenshotOverlayForm Show(CaptureIntent intent, AppSettings settings, Action<Bitmap> onOcr, Action<Bitmap> onEdit, Action onClosed, Rectangle? hovered = null)
     {
         var form = new ScreenshotOverlayForm(Screen(), VirtualBounds, hovered, settings, intent, onOcr, onEdit, onClosed);
@@ -32,16 +34,14 @@ public sealed class OverlayTests
     private static void Invoke(Form form, string handler, EventArgs args) =>
         form.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [args]);
 
-    private static void Drag(Form form, Point from, Point to, MouseButtons release = MouseButtons.Left)
+    private static void Drag(Form form, int x1, int y1, int x2, int y2)
     {
-        Invoke(form, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0));
-        Invoke(form, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y, 0));
-        Invoke(form, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, to.X, to.Y, 0));
-        if (release == MouseButtons.Right)
-        {
-            Invoke(form, "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, to.X, to.Y, 0));
-        }
+        Invoke(form, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x1, y1, 0));
+        Invoke(form, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, x2, y2, 0));
+        Invoke(form, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, x2, y2, 0));
     }
+
+    private static void RightClick(Form form) => Invoke(form, "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 9, 9, 0));
 
     private static void AssertCropOf(Bitmap? crop, Rectangle area)
     {
@@ -56,8 +56,8 @@ public sealed class OverlayTests
     {
         Bitmap? edited = null;
         var closed = 0;
-        var form = Show(CaptureIntent.WindowOrRegion, new AppSettings(), _ => throw new InvalidOperationException(), image => edited = image, () => closed++);
-        Drag(form, new Point(70, 20), new Point(10, 60));
+        var form = Show(CaptureIntent.WindowOrRegion, new AppSettings(), Never, image => edited = image, () => closed++);
+        Drag(form, 70, 20, 10, 60);
         var edit = form.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(button => button.Text == "编辑");
         Assert.True(edit.Visible);
         edit.PerformClick();
@@ -71,8 +71,8 @@ public sealed class OverlayTests
     {
         Bitmap? recognised = null;
         // The hovered window is in screen coordinates and reaches past the screenshot's bottom.
-        var form = Show(CaptureIntent.Ocr, new AppSettings(), image => recognised = image, _ => throw new InvalidOperationException(), () => { }, new Rectangle(-270, 100, 40, 80));
-        Drag(form, new Point(40, 120), new Point(40, 120));
+        var form = Show(CaptureIntent.Ocr, new AppSettings(), image => recognised = image, Never, () => { }, new Rectangle(-270, 100, 40, 80));
+        Drag(form, 40, 120, 40, 120);
         AssertCropOf(recognised, new Rectangle(30, 100, 40, 50));
         Assert.True(form.IsDisposed);
     }
@@ -82,7 +82,7 @@ public sealed class OverlayTests
     {
         var settings = new AppSettings { CopyHotkey = "Ctrl+Shift+K" };
         var form = Show(CaptureIntent.WindowOrRegion, settings, _ => { }, _ => { }, () => { });
-        Drag(form, new Point(5, 5), new Point(45, 35));
+        Drag(form, 5, 5, 45, 35);
         // Mono's in-process Clipboard.GetImage returns null, so only the image's presence is checked.
         Clipboard.Clear();
         Invoke(form, "OnKeyDown", new KeyEventArgs(Keys.C | Keys.Control));
@@ -94,10 +94,11 @@ public sealed class OverlayTests
         settings.RightClickCopy = false;
         form = Show(CaptureIntent.WindowOrRegion, settings, _ => { }, _ => { }, () => { });
         Clipboard.Clear();
-        Drag(form, new Point(5, 5), new Point(25, 15), MouseButtons.Right);
+        Drag(form, 5, 5, 25, 15);
+        RightClick(form);
         Assert.False(form.IsDisposed);
         settings.RightClickCopy = true;
-        Drag(form, new Point(5, 5), new Point(25, 15), MouseButtons.Right);
+        RightClick(form);
         Assert.True(form.IsDisposed);
         Assert.True(Clipboard.ContainsImage());
     }
@@ -106,8 +107,8 @@ public sealed class OverlayTests
     public void EscClosesOnceWithoutHandingAnythingOver()
     {
         var closed = 0;
-        var form = Show(CaptureIntent.WindowOrRegion, new AppSettings(), _ => throw new InvalidOperationException(), _ => throw new InvalidOperationException(), () => closed++);
-        Drag(form, new Point(5, 5), new Point(45, 35));
+        var form = Show(CaptureIntent.WindowOrRegion, new AppSettings(), Never, Never, () => closed++);
+        Drag(form, 5, 5, 45, 35);
         Invoke(form, "OnKeyDown", new KeyEventArgs(Keys.Escape));
         Assert.True(form.IsDisposed);
         Assert.Equal(1, closed);
