@@ -69,7 +69,9 @@ internal sealed class HotkeyWindow : NativeWindow
             _currentBinding = null;
         }
 
-        if (Handle != IntPtr.Zero)
+        // Mono's X11 driver takes every handle it destroys for a control's and throws on this
+        // plain NativeWindow, so there the hidden window is left to go with the process.
+        if (Handle != IntPtr.Zero && Type.GetType("Mono.Runtime") is null)
         {
             DestroyHandle();
         }

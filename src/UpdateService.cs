@@ -13,7 +13,8 @@ namespace ScreenSnipNext;
 /// </summary>
 internal static class UpdateService
 {
-    private static readonly Uri ManifestUri = new("https://updates.example/screensnipnext/version.json");
+    // SCREENSNIPNEXT_UPDATE_MANIFEST points the check at another server, e.g. a local one for tries.
+    private static readonly Uri ManifestUri = new(Environment.GetEnvironmentVariable("SCREENSNIPNEXT_UPDATE_MANIFEST") ?? "https://updates.example/screensnipnext/version.json");
     private static readonly HttpClient Client = CreateHttpClient();
 
     internal static Version CurrentVersion => ReadCurrentVersion();
