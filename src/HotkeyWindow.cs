@@ -69,15 +69,11 @@ internal sealed class HotkeyWindow : NativeWindow
             _currentBinding = null;
         }
 
-        // Mono's X11 driver takes every destroyed window for a control's and throws on a plain
-        // NativeWindow, so there the handle is only released; it goes with the process.
+        // Mono's X11 driver takes every handle it destroys for a control's and throws on this
+        // plain NativeWindow, so there the hidden window is left to go with the process.
         if (Handle != IntPtr.Zero && Type.GetType("Mono.Runtime") is null)
         {
             DestroyHandle();
-        }
-        else if (Handle != IntPtr.Zero)
-        {
-            ReleaseHandle();
         }
     }
 }
