@@ -36,6 +36,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private bool _recordingPickerActive;
     private bool _recordingActive;
     private bool _exitAfterRecording;
+    private bool _recordingCancelled;
     private IntPtr _recordingWindowHandle;
     private string? _lastRecordingPath;
 
@@ -117,6 +118,15 @@ internal sealed class TrayApplicationContext : ApplicationContext
         TryRegisterHotkeys(_settings, showWarnings: true);
         _recordingTargetTimer = new System.Windows.Forms.Timer { Interval = 1000 };
         _recordingTargetTimer.Tick += (_, _) => MonitorRecordingWindow();
+        // Another launch's /record-stop or /record-cancel arrives as a request file.
+        _recordingTargetTimer.Tick += (_, _) =>
+        {
+            if (SourceRecorder.Core.ScreenRecorderService.TakeRequest() is { } cancel)
+            {
+                _recordingCancelled = cancel;
+                StopRecording();
+            }
+        };
 
         if (captureOnStart || settingsOnStart)
         {
@@ -300,6 +310,9 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
         try
         {
+            // A request left while nothing was recording must not stop this recording.
+            SourceRecorder.Core.ScreenRecorderService.TakeRequest();
+            _recordingCancelled = false;
             _recordingService.Start(request);
             // Handle, active flag and monitor timer are set only after Start returns, so a failed
             // start leaves every recording flag unchanged.
@@ -368,10 +381,16 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
     private void HandleRecordingCompleted(string filePath)
     {
+        var cancelled = _recordingCancelled;
         _lastRecordingPath = filePath;
         ResetRecordingState();
-        _trayIcon.BalloonTipTitle = "录屏完成";
-        _trayIcon.BalloonTipText = "已保存：" + filePath;
+        if (cancelled)
+        {
+            File.Delete(filePath);
+        }
+
+        _trayIcon.BalloonTipTitle = cancelled ? "录屏已取消" : "录屏完成";
+        _trayIcon.BalloonTipText = cancelled ? "录像文件未保留。" : "已保存：" + filePath;
         _trayIcon.ShowBalloonTip(4500);
         // Set by ExitApplication when the user confirms exit during a recording; exit waits until
         // the file is saved or the save has failed.
