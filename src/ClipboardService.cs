@@ -13,7 +13,9 @@ internal static class ClipboardService
         {
             try
             {
-                Clipboard.SetImage(image);
+                // A copy of its own, because Mono hands the image over only when a program pastes,
+                // after the caller may have disposed it.
+                Clipboard.SetImage(new Bitmap(image));
                 return;
             }
             catch (Exception ex) when (ex is ExternalException or ThreadStateException)

@@ -241,9 +241,8 @@ internal sealed class ScreenshotOverlayForm : Form
 
     private void Copy()
     {
-        // Not disposed: Mono's clipboard keeps the bitmap itself and renders it only when a
-        // program pastes.
-        ClipboardService.SetImage(_screen.Clone(_selection!.Value, _screen.PixelFormat));
+        using var crop = _screen.Clone(_selection!.Value, _screen.PixelFormat);
+        ClipboardService.SetImage(crop);
         Close();
     }
 

@@ -248,18 +248,17 @@ public sealed class Recorder : IDisposable
     {
         ffmpeg.WaitForExit();
         var exitCode = ffmpeg.ExitCode;
-        bool stopped;
         lock (_gate)
         {
-            stopped = _stopping;
             _ffmpeg = null;
             Status = RecorderStatus.Idle;
             ffmpeg.Dispose();
         }
 
         OnStatusChanged?.Invoke(this, new RecordingStatusEventArgs(RecorderStatus.Idle));
-        // ffmpeg exits 0 when its input ends (a closed window), so only a requested stop counts as done.
-        if (stopped && exitCode == 0)
+        // ffmpeg exits 0 after a requested stop and when its input ends (a closed window); the MP4
+        // is finished either way.
+        if (exitCode == 0)
         {
             OnRecordingComplete?.Invoke(this, new RecordingCompleteEventArgs(path));
             return;
