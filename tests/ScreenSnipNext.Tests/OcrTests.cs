@@ -40,6 +40,8 @@ public sealed class OcrTests
     // Shows the form as the tray does and pumps messages until recognition has left the status.
     private static (TextBox Text, Label Status, Button Copy) Recognise(Bitmap image)
     {
+        // The tray's message loop gives the form's awaits this context; xunit's thread has its own.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var form = new OcrResultForm(image);
         var status = form.Controls.OfType<Label>().Single();
         var initialStatus = status.Text;
