@@ -104,7 +104,16 @@ namespace Windows.Media.Ocr
         public Task<OcrResult> RecognizeAsync(SoftwareBitmap bitmap) => Task.Run(() =>
         {
             var path = Path.Combine(Path.GetTempPath(), "ocr-" + Guid.NewGuid().ToString("N") + ".png");
-            bitmap.Bitmap.Save(path, ImageFormat.Png);
+            // tesseract finds no text touching the image's edges, as in a tight selection, so the
+            // image gets a margin of its own background colour.
+            using var padded = new Bitmap(bitmap.Bitmap.Width + 40, bitmap.Bitmap.Height + 40);
+            using (var graphics = System.Drawing.Graphics.FromImage(padded))
+            {
+                graphics.Clear(bitmap.Bitmap.GetPixel(0, 0));
+                graphics.DrawImageUnscaled(bitmap.Bitmap, 20, 20);
+            }
+
+            padded.Save(path, ImageFormat.Png);
             try
             {
                 using var process = Process.Start(new ProcessStartInfo("tesseract", $"\"{path}\" stdout -l {_tesseractLanguages}")
