@@ -7,12 +7,13 @@ public sealed class OcrTests
     [Fact]
     public void RecognisedTextIsShownForCopying()
     {
-        var image = new Bitmap(480, 120);
+        // Cut close round the text, as a user's selection of one line is.
+        var image = new Bitmap(200, 28);
         using (var graphics = Graphics.FromImage(image))
-        using (var font = new Font(FontFamily.GenericSansSerif, 40, GraphicsUnit.Pixel))
+        using (var font = new Font(FontFamily.GenericSansSerif, 30, GraphicsUnit.Pixel))
         {
             graphics.Clear(Color.White);
-            graphics.DrawString("Hello 2026", font, Brushes.Black, 20, 30);
+            graphics.DrawString("Hello 2026", font, Brushes.Black, -4, -4);
         }
 
         var (text, _, copy) = Recognise(image);
