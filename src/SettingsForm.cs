@@ -158,7 +158,6 @@ internal sealed class SettingsForm : Form
 
         var saveButton = new Button
         {
-            DialogResult = DialogResult.OK,
             Location = new Point(328, 688),
             Size = new Size(82, 30),
             Text = "保存",
@@ -243,9 +242,6 @@ internal sealed class SettingsForm : Form
         {
             MessageBox.Show(this, "所有全局快捷键和截图界面内复制快捷键必须使用不同的组合。", "ScreenSnip",
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            // DialogResult.None overrides the button's OK result, so the dialog stays open and the
-            // user can correct the conflict.
-            DialogResult = DialogResult.None;
             return;
         }
 
@@ -258,15 +254,15 @@ internal sealed class SettingsForm : Form
         catch (Exception exception)
         {
             MessageBox.Show(this, exception.Message, "ScreenSnipNext", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            DialogResult = DialogResult.None;
             return;
         }
 
         // The caller decides whether the candidate takes effect. A false return keeps the dialog
-        // open, and _original is left untouched.
-        if (!_applySettings(candidate))
+        // open, and _original is left untouched. The save button carries no DialogResult: Mono
+        // closes a modal form as soon as a button sets one, before this handler could undo it.
+        if (_applySettings(candidate))
         {
-            DialogResult = DialogResult.None;
+            DialogResult = DialogResult.OK;
         }
     }
 
