@@ -41,9 +41,11 @@ public sealed class OcrTests
     // Shows the form as the tray does and pumps messages until recognition has left the status.
     private static (TextBox Text, Label Status, Button Copy) Recognise(Bitmap image)
     {
-        // The tray's message loop gives the form's awaits this context; xunit's thread has its own.
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var form = new OcrResultForm(image);
+        // Mono's WinForms context posts to the thread that first made one, which need not be this
+        // xunit thread, so the form's awaits come back through a queue this loop runs instead.
+        var context = new PumpContext();
+        SynchronizationContext.SetSynchronizationContext(context);
         var status = form.Controls.OfType<Label>().Single();
         var initialStatus = status.Text;
         form.Show();
@@ -51,11 +53,27 @@ public sealed class OcrTests
         while (status.Text == initialStatus && clock.Elapsed < TimeSpan.FromSeconds(20))
         {
             Application.DoEvents();
+            context.Run();
             Thread.Sleep(10);
         }
 
         var result = (form.Controls.OfType<TextBox>().Single(), status, form.Controls.OfType<Button>().Single());
         form.Close();
         return result;
+    }
+
+    private sealed class PumpContext : SynchronizationContext
+    {
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _posts = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _posts.Enqueue((d, state));
+
+        internal void Run()
+        {
+            while (_posts.TryDequeue(out var post))
+            {
+                post.Callback(post.State);
+            }
+        }
     }
 }
