@@ -106,7 +106,7 @@ internal static class SettingsStore
         WriteIndented = true
     };
 
-    private static string SettingsDirectory => Path.Combine(
+    internal static string SettingsDirectory => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "ScreenSnipNext");
 

@@ -6,10 +6,7 @@ namespace ScreenSnipNext;
 /// </summary>
 internal static class HotkeyActionDispatcher
 {
-    private static readonly string RequestPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "ScreenSnipNext",
-        "capture.request");
+    private static readonly string RequestPath = Path.Combine(SettingsStore.SettingsDirectory, "capture.request");
 
     internal static bool RequestCapture()
     {

@@ -11,10 +11,7 @@ internal static class LongCaptureController
     private const string Stop = "stop";
     private const string Cancel = "cancel";
 
-    private static readonly string StatePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "ScreenSnipNext",
-        "long-capture.state");
+    private static readonly string StatePath = Path.Combine(SettingsStore.SettingsDirectory, "long-capture.state");
 
     internal static bool IsStopRequested => ReadState() == Stop;
 

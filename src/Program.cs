@@ -58,8 +58,8 @@ internal static class Program
 
         // Mono keeps named mutexes inside one process, so a lock on a file in the program's folder
         // tells a second launch apart there as well.
-        var instanceLockPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ScreenSnipNext", "instance.lock");
-        Directory.CreateDirectory(Path.GetDirectoryName(instanceLockPath)!);
+        Directory.CreateDirectory(SettingsStore.SettingsDirectory);
+        var instanceLockPath = Path.Combine(SettingsStore.SettingsDirectory, "instance.lock");
         using var instanceLock = new FileStream(instanceLockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
         try
         {

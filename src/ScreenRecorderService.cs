@@ -9,9 +9,7 @@ namespace SourceRecorder.Core;
 /// </summary>
 internal static class ScreenRecorderService
 {
-    private static readonly string Folder = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "ScreenSnipNext");
+    private static readonly string Folder = ScreenSnipNext.SettingsStore.SettingsDirectory;
 
     private static readonly string StopRequestPath = Path.Combine(Folder, "record-stop.request");
     private static readonly string CancelRequestPath = Path.Combine(Folder, "record-cancel.request");
