@@ -26,6 +26,13 @@ internal static class Program
             return;
         }
 
+        // Mono compiles a whole method before running it, and a downloaded update runs alone in its
+        // folder, without the libraries beside the program: what needs them stays out of Main.
+        Run(args);
+    }
+
+    private static void Run(string[] args)
+    {
         // The long-capture child process skips the single-instance check entirely, because it is
         // launched while the tray instance already holds the mutex.
         if (args.Any(arg => string.Equals(arg, "--long-capture", StringComparison.OrdinalIgnoreCase)))

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -7,10 +8,11 @@ namespace ScreenSnipNext.Tests;
 
 public sealed class UpdateTests
 {
-    private static readonly byte[] Package = Encoding.UTF8.GetBytes("MZ new build of ScreenSnipNext");
+    // The package is the built program, so installing it runs the installer as a download does.
+    private static readonly byte[] Package = File.ReadAllBytes(typeof(UpdateService).Assembly.Location);
 
     [Fact]
-    public async Task HigherVersionYieldsPackageAndDownloadKeepsItsBytes()
+    public async Task HigherVersionDownloadsAPackageThatInstallsItselfFromItsFolder()
     {
         using var server = new ManifestServer("9.9.9", Sha256(Package));
         var update = await UpdateService.CheckAsync(server.ManifestUri);
@@ -18,16 +20,25 @@ public sealed class UpdateTests
         Assert.NotNull(update);
         Assert.Equal(new Version(9, 9, 9), update!.Version);
         Assert.Equal(new Uri(server.ManifestUri, "ScreenSnipNext.exe"), update.Package.Url);
-        Assert.Equal(Package.Length, update.Package.Size);
-        Assert.Equal(Sha256(Package), update.Package.Sha256);
         var path = await UpdateService.DownloadAsync(update);
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"update-test-{Guid.NewGuid():N}")).FullName;
+        var target = Path.Combine(folder, "ScreenSnipNext.exe");
+        File.WriteAllText(target, "MZ old build");
         try
         {
-            Assert.Equal(Package, File.ReadAllBytes(path));
+            // Started as UpdateInstaller.Start starts it, alone in the updates folder, with the id of
+            // a tray that is about to exit.
+            using var tray = Process.Start("sleep", "1");
+            using var installer = Process.Start(new ProcessStartInfo(path, $"--apply-update {tray.Id} \"{target}\"") { UseShellExecute = true })!;
+
+            Assert.True(installer.WaitForExit(60000), "the installer never finished");
+            Assert.Equal(Package, File.ReadAllBytes(target));
+            Assert.Equal("MZ old build", File.ReadAllText(target + ".previous"));
         }
         finally
         {
             File.Delete(path);
+            Directory.Delete(folder, true);
         }
     }
 
