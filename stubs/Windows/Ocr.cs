@@ -104,12 +104,20 @@ namespace Windows.Media.Ocr
         public Task<OcrResult> RecognizeAsync(SoftwareBitmap bitmap) => Task.Run(() =>
         {
             var path = Path.Combine(Path.GetTempPath(), "ocr-" + Guid.NewGuid().ToString("N") + ".png");
-            // tesseract finds no text touching the image's edges, as in a tight selection, so the
-            // image gets a margin of its own background colour.
-            using var padded = new Bitmap(bitmap.Bitmap.Width + 40, bitmap.Bitmap.Height + 40);
+            // tesseract finds no text touching the image's edges, as in a tight selection, and may
+            // find none in light content framed in dark, as in a window with a dark border, so the
+            // image gets a margin of its own background colour: the one most of it shows, sampled
+            // every fourth pixel.
+            var source = bitmap.Bitmap;
+            var background = (from x in Enumerable.Range(0, source.Width) where x % 4 == 0
+                              from y in Enumerable.Range(0, source.Height) where y % 4 == 0
+                              group x by source.GetPixel(x, y) into colour
+                              orderby colour.Count() descending
+                              select colour.Key).First();
+            using var padded = new Bitmap(source.Width + 40, source.Height + 40);
             using (var graphics = System.Drawing.Graphics.FromImage(padded))
             {
-                graphics.Clear(bitmap.Bitmap.GetPixel(0, 0));
+                graphics.Clear(background);
                 graphics.DrawImageUnscaled(bitmap.Bitmap, 20, 20);
             }
 

@@ -7,13 +7,15 @@ public sealed class OcrTests
     [Fact]
     public void RecognisedTextIsShownForCopying()
     {
-        // Cut close round the text, as a user's selection of one line is.
+        // Cut close round the text, as a user's selection of one line is, in a light window whose
+        // dark border a click takes with it.
         var image = new Bitmap(200, 28);
         using (var graphics = Graphics.FromImage(image))
         using (var font = new Font(FontFamily.GenericSansSerif, 30, GraphicsUnit.Pixel))
         {
-            graphics.Clear(Color.White);
+            graphics.Clear(Color.LightYellow);
             graphics.DrawString("Hello 2026", font, Brushes.Black, -4, -4);
+            graphics.DrawRectangle(Pens.Black, 0, 0, 199, 27);
         }
 
         var (text, _, copy) = Recognise(image);
