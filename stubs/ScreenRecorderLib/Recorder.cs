@@ -1,6 +1,8 @@
 // Stand-in for ScreenRecorderLib (Windows-only) on Linux: records a display or an X window with
 // ffmpeg's x11grab into an H.264 MP4; no audio devices are reported here.
 using System.Diagnostics;
+using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace ScreenRecorderLib;
@@ -163,13 +165,14 @@ public sealed class Recorder : IDisposable
         var display = Environment.GetEnvironmentVariable("DISPLAY");
         var input = source switch
         {
-            WindowRecordingSource window => $"-window_id {window.Handle.ToInt64()} -i {display}",
+            WindowRecordingSource window => WindowInput(window.Handle, display),
             DisplayRecordingSource screen => ScreenInput(screen.DeviceName, display),
             _ => throw new NotSupportedException(source.GetType().Name),
         };
         var frameRate = _options.VideoEncoderOptions?.Framerate ?? 30;
-        // libx264 with yuv420p needs an even size, which a window need not have.
-        var arguments = $"-hide_banner -nostats -loglevel error -y -f x11grab -draw_mouse {(source.IsCursorCaptureEnabled ? 1 : 0)} "
+        // libx264 with yuv420p needs an even size, which a window need not have. With nothing
+        // grabbed ffmpeg would still exit 0, so an empty output is made an error.
+        var arguments = $"-hide_banner -nostats -loglevel error -y -abort_on empty_output -f x11grab -draw_mouse {(source.IsCursorCaptureEnabled ? 1 : 0)} "
             + $"-framerate {frameRate} {input} -vf crop=trunc(iw/2)*2:trunc(ih/2)*2 -c:v libx264 -preset veryfast "
             + $"-pix_fmt yuv420p -r {frameRate} -movflags +faststart \"{path}\"";
         var ffmpeg = new Process
@@ -243,6 +246,23 @@ public sealed class Recorder : IDisposable
         var bounds = Screen.AllScreens.First(screen => screen.DeviceName == deviceName).Bounds;
         return $"-video_size {bounds.Width}x{bounds.Height} -i {display}+{bounds.X},{bounds.Y}";
     }
+
+    // x11grab cannot read a window that reaches past the screen, so such a window is recorded as
+    // the part of the screen that shows it.
+    private static string WindowInput(IntPtr handle, string? display)
+    {
+        var rect = new int[4];
+        GetWindowRect(handle, rect);
+        var bounds = Rectangle.FromLTRB(rect[0], rect[1], rect[2], rect[3]);
+        var visible = Rectangle.Intersect(bounds, SystemInformation.VirtualScreen);
+        return visible == bounds
+            ? $"-window_id {handle.ToInt64()} -i {display}"
+            : $"-video_size {visible.Width}x{visible.Height} -i {display}+{visible.X},{visible.Y}";
+    }
+
+    // The user32 stand-in answers this from the X server, as it does for the program.
+    [DllImport("user32.dll")]
+    private static extern bool GetWindowRect(IntPtr handle, [Out] int[] rect);
 
     private void WaitForExit(Process ffmpeg, string path)
     {

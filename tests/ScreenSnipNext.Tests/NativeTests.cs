@@ -11,15 +11,7 @@ public sealed class NativeTests
         using var xterm = Process.Start("xterm", "-title SnipNativeTest -geometry 40x10+140+120");
         try
         {
-            WindowTarget? found = null;
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (found?.Title != "SnipNativeTest" && DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(100);
-                found = WindowDetector.FindVisibleWindowInfo(new Point(150, 130));
-            }
-
-            var target = Assert.NotNull(found);
+            var target = Assert.NotNull(WaitForWindow("SnipNativeTest", new Point(150, 130)));
             Assert.Equal("SnipNativeTest", target.Title);
             Assert.Equal(new Point(140, 120), target.Bounds.Location);
             Assert.NotEqual(target.Handle, WindowDetector.FindVisibleWindowInfo(new Point(target.Bounds.Right + 5, 130))?.Handle);
@@ -28,6 +20,20 @@ public sealed class NativeTests
         {
             xterm.Kill();
         }
+    }
+
+    // A window another process has just started is found once it is mapped.
+    internal static WindowTarget? WaitForWindow(string title, Point point)
+    {
+        WindowTarget? found = null;
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (found?.Title != title && DateTime.UtcNow < deadline)
+        {
+            Thread.Sleep(100);
+            found = WindowDetector.FindVisibleWindowInfo(point);
+        }
+
+        return found;
     }
 
     [Fact]
