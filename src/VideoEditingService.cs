@@ -82,9 +82,10 @@ internal static class VideoEditingService
     }
 
     /// <summary>
-    /// Progress is split so that, when a crop or scale pass runs first, the transcode fills 0 to
-    /// 0.45 and the composition render fills 0.45 to 1. For example, a render at 0.5 reports 0.45 +
-    /// 0.5 × 0.55 = 0.725. Without a transform pass, the render reports its raw value.
+    /// Progress is reported from 0 to 1, while the platform reports percentages. When a crop or
+    /// scale pass runs first, the transcode fills 0 to 0.45 and the composition render fills 0.45 to
+    /// 1. For example, a render at 50 reports 0.45 + 0.5 × 0.55 = 0.725. Without a transform pass,
+    /// the render alone fills 0 to 1.
     /// </summary>
     internal static async Task<VideoEditResult> RenderAsync(
         VideoEditRequest request,
@@ -94,9 +95,9 @@ internal static class VideoEditingService
         // The two progress callbacks capture this variable, so it must be set before either pass
         // starts. It is only assigned once the size checks have passed.
         bool transformRequired = false;
-        void ReportTranscode(double value) => progress?.Report(value * 0.45);
+        void ReportTranscode(double value) => progress?.Report(value / 100 * 0.45);
         void ReportComposition(double value) =>
-            progress?.Report(transformRequired ? 0.45 + value * 0.55 : value);
+            progress?.Report(transformRequired ? 0.45 + value / 100 * 0.55 : value / 100);
 
         cancellationToken.ThrowIfCancellationRequested();
         if (!File.Exists(request.InputPath))
@@ -207,6 +208,7 @@ internal static class VideoEditingService
                     StorageFile imageFile = await CreateSubtitleImageAsync(
                         subtitle.Text, outputWidth, outputHeight);
                     subtitleImages.Add(imageFile);
+                    temporaryFiles.Add(imageFile.Path);
                     MediaClip imageClip = await MediaClip.CreateFromImageFileAsync(
                         imageFile, end - start);
                     MediaOverlay overlay = new(
@@ -256,8 +258,8 @@ internal static class VideoEditingService
             // is only written once rendering has succeeded. Any existing output is overwritten.
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(request.OutputPath))!);
             File.Copy(renderPath, request.OutputPath, overwrite: true);
-            // Caption images live in the system temp folder rather than the work list. Failures to
-            // delete them are ignored.
+            // Caption images live in the system temp folder. They are on the work list too, so a
+            // failed or cancelled export removes them as well. Failures to delete them are ignored.
             foreach (StorageFile imageFile in subtitleImages)
             {
                 try

@@ -33,6 +33,8 @@ namespace Windows.Storage
 
         internal string FilePath { get; }
 
+        public string Path => FilePath;
+
         public StorageItemContentProperties Properties => new(FilePath);
 
         // WinRT refuses a missing file here, so callers see the failure before any media work.

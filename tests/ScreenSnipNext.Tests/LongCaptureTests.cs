@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace ScreenSnipNext.Tests;
 
 public sealed class LongCaptureTests
@@ -39,6 +41,22 @@ public sealed class LongCaptureTests
         Assert.True(LongCaptureController.IsStopRequested);
         LongCaptureController.MarkFinished();
         Assert.False(LongCaptureController.IsStopRequested);
+    }
+
+    [Fact]
+    public void CaptureProcessRunsUntilCancelledThenEnds()
+    {
+        var state = Path.Combine(SettingsStore.SettingsDirectory, "long-capture.state");
+        LongCaptureController.MarkFinished();
+        using var capture = Process.Start(new ProcessStartInfo(typeof(LongCaptureController).Assembly.Location, "--long-capture") { UseShellExecute = true })!;
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(state), 30000), "the capture never started");
+        Assert.False(capture.WaitForExit(2000), "the process ended while its capture ran");
+
+        LongCaptureController.RequestCancel();
+
+        Assert.True(capture.WaitForExit(30000), "the capture process never ended");
+        // The capture itself came to its end, not only the process.
+        Assert.False(File.Exists(state));
     }
 
     private static Color DocumentRow(int row) => Color.FromArgb(row, 100, 200);

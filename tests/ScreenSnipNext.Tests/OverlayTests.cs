@@ -122,6 +122,9 @@ public sealed class OverlayTests
         Assert.False(File.Exists(requestPath));
 
         var captures = 0;
+        // Mono holds back a timer started on a thread with no message queue yet, so this thread
+        // gets one first, as the tray's UI thread has.
+        Application.DoEvents();
         using var listener = HotkeyActionDispatcher.Listen(() => captures++);
         bool? taken = null;
         // The request waits on another thread, as a second launch would, while this thread pumps

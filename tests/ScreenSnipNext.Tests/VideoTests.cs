@@ -36,6 +36,7 @@ public sealed class VideoTests : IDisposable
         Assert.InRange(info.Duration.TotalSeconds, 1.9, 2.1);
         // The service forwards progress through Progress<T>, which may post after the render returns.
         Assert.True(SpinWait.SpinUntil(() => reports.Any(value => value >= 0.9), 5000));
+        Assert.All(reports, value => Assert.InRange(value, 0, 1));
         // The caption (1 s to 2 s on the source) shows from 0.5 s to 1.5 s of the output; its dark
         // panel covers the bright colour band near the bottom.
         using var frame = await VideoEditingService.GetThumbnailAsync(output, TimeSpan.FromSeconds(1), 150, 110);
