@@ -226,14 +226,11 @@ internal static class VideoEditingService
                 }
             }
 
-            string renderWorkDirectory = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "ScreenSnipNext", "video-work");
             string renderPath = Path.Combine(
-                renderWorkDirectory, $"ScreenSnipNext-video-render-{Guid.NewGuid():N}.mp4");
+                workDirectory, $"ScreenSnipNext-video-render-{Guid.NewGuid():N}.mp4");
             temporaryFiles.Add(renderPath);
-            Directory.CreateDirectory(renderWorkDirectory);
-            StorageFolder renderFolder = await StorageFolder.GetFolderFromPathAsync(renderWorkDirectory);
+            Directory.CreateDirectory(workDirectory);
+            StorageFolder renderFolder = await StorageFolder.GetFolderFromPathAsync(workDirectory);
             StorageFile renderFile = await renderFolder.CreateFileAsync(
                 Path.GetFileName(renderPath),
                 CreationCollisionOption.ReplaceExisting);
@@ -241,12 +238,10 @@ internal static class VideoEditingService
                 ? null
                 : new Progress<double>(ReportComposition);
             // Fast trimming cuts at nearby frames rather than exact positions.
-            MediaTrimmingPreference scalingMode = MediaTrimmingPreference.Fast;
-            var renderOperation = composition.RenderToFileAsync(
+            MediaTrimmingPreference trimmingPreference = MediaTrimmingPreference.Fast;
+            MediaTranscoding.TranscodeFailureReason renderResult = await composition.RenderToFileAsync(
                 renderFile,
-                scalingMode);
-            var renderTask = renderOperation.AsTask(cancellationToken, composeProgress);
-            MediaTranscoding.TranscodeFailureReason renderResult = await renderTask;
+                trimmingPreference).AsTask(cancellationToken, composeProgress);
             // A None result is not trusted alone. A missing render file is also treated as a
             // failure.
             if (renderResult != MediaTranscoding.TranscodeFailureReason.None || !File.Exists(renderPath))
@@ -347,9 +342,7 @@ internal static class VideoEditingService
             throw new InvalidOperationException($"视频变换失败：{prepared.FailureReason}");
         }
 
-        var operation = prepared.TranscodeAsync();
-        var task = operation.AsTask(cancellationToken, progress);
-        await task;
+        await prepared.TranscodeAsync().AsTask(cancellationToken, progress);
     }
 
     /// <summary>
