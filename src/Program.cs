@@ -49,18 +49,18 @@ internal static class Program
         }
 
         using var singleInstance = new Mutex(false, "ScreenSnipNext.SingleInstance");
-        bool current;
+        bool firstInstance;
         try
         {
             // A zero timeout makes this a non-blocking probe: true means this process now owns the
             // mutex and becomes the tray instance.
-            current = singleInstance.WaitOne(0);
+            firstInstance = singleInstance.WaitOne(0);
         }
         catch (AbandonedMutexException)
         {
             // A mutex left by a crashed owner still passes ownership to this caller, so treat it
             // as acquired rather than as another running copy.
-            current = true;
+            firstInstance = true;
         }
 
         // Mono keeps named mutexes inside one process, so a lock on a file in the program's folder
@@ -74,10 +74,10 @@ internal static class Program
         }
         catch (IOException)
         {
-            current = false;
+            firstInstance = false;
         }
 
-        if (!current)
+        if (!firstInstance)
         {
             if (args.Any(arg => string.Equals(arg, "/capture", StringComparison.OrdinalIgnoreCase)))
             {

@@ -175,15 +175,15 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             // The screen is grabbed and the hovered window found before the overlay exists, so
             // neither the snapshot nor the detection includes the overlay itself.
-            var screenBounds = ScreenCapture.CaptureVirtualScreen(out var captureBounds);
+            var screenshot = ScreenCapture.CaptureVirtualScreen(out var virtualBounds);
             NativeMethods.GetCursorPos(out var cursor);
             var hoveredWindow = WindowDetector.FindVisibleWindow(new System.Drawing.Point(cursor.X, cursor.Y));
             // Set only after the snapshot succeeds; the overlay's close callback clears it, and
             // the catch clears it when construction or Show throws.
             _captureActive = true;
             var captureForm = new ScreenshotOverlayForm(
-                screenBounds,
-                captureBounds,
+                screenshot,
+                virtualBounds,
                 hoveredWindow,
                 _settings,
                 intent,
@@ -259,11 +259,11 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
         try
         {
-            var screenBounds = ScreenCapture.CaptureVirtualScreen(out var captureBounds);
+            var screenshot = ScreenCapture.CaptureVirtualScreen(out var virtualBounds);
             NativeMethods.GetCursorPos(out var cursor);
             var hoveredWindow = WindowDetector.FindVisibleWindowInfo(new System.Drawing.Point(cursor.X, cursor.Y));
             _recordingPickerActive = true;
-            var picker = new RecordingWindowPickerForm(screenBounds, captureBounds, hoveredWindow, target =>
+            var picker = new RecordingWindowPickerForm(screenshot, virtualBounds, hoveredWindow, target =>
             {
                 // The picker flag is cleared before recording starts, so the window-recording
                 // hotkey is blocked during the delay only by the later _recordingActive check in
