@@ -63,7 +63,7 @@ internal sealed class HotkeyTextBox : TextBox
         }
 
         // Keys has no Win flag, so the left and right Win keys are read from live key state.
-        if (IsKeyDown(0x5B) || IsKeyDown(0x5C))
+        if (IsKeyDown((int)Keys.LWin) || IsKeyDown((int)Keys.RWin))
         {
             modifiers |= NativeMethods.MOD_WIN;
         }

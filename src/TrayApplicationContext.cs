@@ -637,8 +637,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
     private bool TryRegisterHotkeys(AppSettings settings, bool showWarnings)
     {
-        // The capacity is only a starting size; seven hotkeys are registered.
-        var failures = new List<string>(capacity: 6);
+        var failures = new List<string>();
         RegisterHotkey(settings.CaptureHotkey, _captureHotkeyWindow, "窗口/区域截图", failures);
         RegisterHotkey(settings.FullScreenCaptureHotkey, _fullScreenCaptureHotkeyWindow, "全屏截图", failures);
         RegisterHotkey(settings.LongCaptureHotkey, _longCaptureHotkeyWindow, "长截图", failures);

@@ -87,7 +87,6 @@ internal sealed class VideoEditorForm : Form
         removeSubtitleButton.Click += RemoveSubtitleOnClick;
         subtitleGroup.Controls.AddRange([_subtitleText, addSubtitleButton, _subtitles, removeSubtitleButton]);
 
-
         _exportButton = new Button
         {
             Enabled = false,

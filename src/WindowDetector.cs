@@ -65,8 +65,7 @@ internal static class WindowDetector
 
     internal static System.Drawing.Rectangle? FindVisibleWindow(System.Drawing.Point point)
     {
-        var target = FindVisibleWindowInfo(point);
-        return target?.Bounds;
+        return FindVisibleWindowInfo(point)?.Bounds;
     }
 
     private static string GetWindowTitle(nint hWnd)
